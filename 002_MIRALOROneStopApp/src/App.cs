@@ -11,8 +11,10 @@ using MIRALOR.OneStop.App.Services;
 using MIRALOR.OneStop.App.Views;
 using MIRALOR.OneStop.Core.Diagnostics;
 using MIRALOR.OneStop.Core.Services;
+#if WINDOWS
 using FrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 using ElementTheme = Microsoft.UI.Xaml.ElementTheme;
+#endif
 
 public partial class App : global::Microsoft.Maui.Controls.Application
 {
@@ -51,6 +53,7 @@ public partial class App : global::Microsoft.Maui.Controls.Application
 
     static void ApplyNativeWindowTheme(ThemePreference theme)
     {
+#if WINDOWS
         foreach (var window in Application.Current?.Windows ?? [])
         {
             // Windows without a handler yet, or whose platform view is not a WinUI window, are
@@ -64,6 +67,7 @@ public partial class App : global::Microsoft.Maui.Controls.Application
                     _ => ElementTheme.Default
                 };
         }
+#endif
     }
 
     protected override Window CreateWindow(IActivationState? activationState)

@@ -60,7 +60,7 @@ public sealed partial class DiagnosticsService : IDiagnosticsService
     {
         if (ex is not null) message += $" ({ex.GetType().Name}: {ex.Message})";
         message = UrlPattern().Replace(message, m =>
-            Uri.TryCreate(m.Value, UriKind.Absolute, out var uri) ? LogRedactor.RedactUrl(uri) : m.Value);
+            Uri.TryCreate(m.Value, UriKind.Absolute, out var uri) ? LogRedactor.RedactUrl(uri) : "(URL removed)");
         var entry = new DiagnosticEntry(DateTimeOffset.UtcNow, level, message);
         lock (_lock)
         {

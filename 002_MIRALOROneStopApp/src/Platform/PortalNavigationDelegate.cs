@@ -16,6 +16,11 @@ internal sealed class PortalNavigationDelegate : MauiWebViewNavigationDelegate
 {
     private PortalWebViewHandler handler;
 
+    public PortalNavigationDelegate(PortalWebViewHandler handler) : base(handler)
+    {
+        this.handler = handler;
+    }
+
     public override void DecidePolicy(WKWebView webView, WKNavigationAction navigationAction,
         Action<WKNavigationActionPolicy> decisionHandler)
     {

@@ -13,6 +13,11 @@ internal sealed class PortalUIDelegate : MauiWebViewUIDelegate
 {
     private PortalWebViewHandler handler;
 
+    public PortalUIDelegate(PortalWebViewHandler handler) : base(handler)
+    {
+        this.handler = handler;
+    }
+
     public override WKWebView? CreateWebView(WKWebView webView,
         WKWebViewConfiguration configuration, WKNavigationAction navigationAction,
         WKWindowFeatures windowFeatures)

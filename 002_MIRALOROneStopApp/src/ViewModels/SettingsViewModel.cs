@@ -46,6 +46,9 @@ public sealed class SettingsViewModel : ObservableObject
     private bool _canDownload;
     private bool _canInstall;
 
+    /// <summary>The instance the container made last, for views built without one.</summary>
+    public static SettingsViewModel? Instance { get; private set; }
+
     public SettingsViewModel(
         AppPreferences prefs,
         UpdateCoordinator updates,
@@ -62,6 +65,7 @@ public sealed class SettingsViewModel : ObservableObject
         _browserEvents = browserEvents;
         _diag = diag;
         _notifier = notifier;
+        Instance = this;
 
         // Both catalog values are captured once here and are not recomputed later.
         CatalogVersion = config.Catalog.Catalog.CatalogVersion;
@@ -256,14 +260,14 @@ public sealed class SettingsViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(LastChecked));
         var result = _updates.LastResult;
-        // Release notes are shown only for an Available result; any other status clears them.
-        ReleaseNotes = result?.Status == UpdateCheckStatus.Available
+        // Release notes are shown only for an UpdateAvailable result; any other status clears them.
+        ReleaseNotes = result?.Status == UpdateCheckStatus.UpdateAvailable
             ? result.Manifest?.ReleaseNotes ?? ""
             : "";
         OnPropertyChanged(nameof(HasReleaseNotesUrl));
 
-        var pkg = result?.Status == UpdateCheckStatus.Available ? result.Package : null;
-        // Download is offered only for an Available result with a package the coordinator accepts,
+        var pkg = result?.Status == UpdateCheckStatus.UpdateAvailable ? result.Package : null;
+        // Download is offered only for an UpdateAvailable result with a package the coordinator accepts,
         // and only while nothing is downloaded yet. Once a download exists, CanInstall takes over.
         CanDownload = pkg is not null && _updates.CanInstall(pkg) && _updates.Downloaded is null;
         CanInstall = _updates.Downloaded is not null;
@@ -272,15 +276,15 @@ public sealed class SettingsViewModel : ObservableObject
         // updated.
         if (IsBusy) return;
         // A null result means no check has run yet. The downloaded case must come before the plain
-        // Available arm or it would never match. The fallback arm covers every other status and
+        // UpdateAvailable arm or it would never match. The fallback arm covers every other status and
         // uses the result's Error when present.
         UpdateStatus = result?.Status switch
         {
             UpdateCheckStatus.UpToDate => "You have the latest version.",
-            UpdateCheckStatus.Available when _updates.Downloaded is not null
+            UpdateCheckStatus.UpdateAvailable when _updates.Downloaded is not null
                 => $"Version {result.Manifest!.Version} is downloaded and verified. Ready to install.",
-            UpdateCheckStatus.Available => $"Version {result!.Manifest!.Version} is available.",
-            UpdateCheckStatus.NoCompatiblePackage
+            UpdateCheckStatus.UpdateAvailable => $"Version {result!.Manifest!.Version} is available.",
+            UpdateCheckStatus.NoPackageForPlatform
                 => $"Version {result!.Manifest!.Version} is not yet available for this computer.",
             UpdateCheckStatus.NotConfigured => "Automatic updates are not configured for this build.",
             null => _options.IsConfigured ? "Not checked yet." : "Automatic updates are not configured for this build.",
@@ -341,8 +345,8 @@ public sealed class SettingsViewModel : ObservableObject
             else
             {
                 // Without a download, the retry button is re-enabled whenever the last result is
-                // Available.
-                CanDownload = _updates.LastResult?.Status == UpdateCheckStatus.Available;
+                // UpdateAvailable.
+                CanDownload = _updates.LastResult?.Status == UpdateCheckStatus.UpdateAvailable;
             }
         }
     }

@@ -51,6 +51,9 @@ public partial class MainPage : ContentPage
         _notifier = notifier;
         _services = services;
         BindingContext = vm;
+        // Both sidebar lists draw their rows with the code-built template in MainPage.3.xaml.cs.
+        BindableLayout.SetItemTemplate(myList, new DataTemplate(LoadDataTemplate));
+        BindableLayout.SetItemTemplate(BottomList, new DataTemplate(LoadDataTemplate));
 
         SizeChanged += (_, _) => _vm.OnWidthChanged(Width);
         nav.SectionChanged += (_, e) => ShowSection(e.Current);

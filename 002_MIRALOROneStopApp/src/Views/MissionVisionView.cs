@@ -315,11 +315,11 @@ public sealed class MissionVisionView : ContentView
     private static View ServiceCard(PortalEntry entry, Action open)
     {
         // The patterns are tried in order, so an External entry shows "Opens in browser" even if
-        // its network is Intranet. Any other entry gets no state line.
+        // its network is CampusVpn. Any other entry gets no state line.
         var stateText = entry switch
         {
             { Kind: PortalKind.External } => "Opens in browser",
-            { Network: NetworkType.Intranet } => "Campus network / VPN",
+            { Network: NetworkType.CampusVpn } => "Campus network / VPN",
             _ => "",
         };
         // The icon key is turned into a path string, which is parsed into geometry with the

@@ -174,12 +174,12 @@ public partial class PortalBrowserView : ContentView
 
         // Campus/VPN-only tiles get a reachability probe first so an off-campus user
         // sees an actionable message instead of a raw browser error page.
-        if (_entry.Network == NetworkType.SchoolOnly)
+        if (_entry.Network == NetworkType.CampusVpn)
         {
             var probe = await _connectivity.ProbeAsync(_entry.Url, ProbeTimeout);
-            // A probe result of NoNetwork is reported as offline; every other non-reachable result
+            // A probe result of NetworkUnavailable is reported as offline; every other non-reachable result
             // gets the campus-network message, and its result value is logged.
-            if (probe == ReachabilityResult.NoNetwork)
+            if (probe == ReachabilityResult.NetworkUnavailable)
             {
                 ShowOffline();
                 return;
@@ -244,15 +244,16 @@ public partial class PortalBrowserView : ContentView
     {
         HideLoading();
 
-        // Allow never reaches this method, so only OpenExternally and Block have branches.
+        // Allow never reaches this method. OpenExternal goes straight to the system browser,
+        // ConfirmExternal asks first, and Block is a refusal that leaves the page as it is.
         switch (decision.Action)
         {
-            case NavigationAction.OpenExternally:
+            case NavigationAction.OpenExternal:
                 await Launcher.Default.OpenAsync(uri);
                 _notifier.Show("This sign-in or page opened in your web browser.");
                 break;
 
-            case NavigationAction.Block:
+            case NavigationAction.ConfirmExternal:
                 if (_confirming)
                     return; // a dialog is already up - don't stack prompts
                 _confirming = true;
@@ -276,6 +277,9 @@ public partial class PortalBrowserView : ContentView
                     // later blocked link ignored.
                     _confirming = false;
                 }
+                break;
+
+            case NavigationAction.Block:
                 break;
         }
     }

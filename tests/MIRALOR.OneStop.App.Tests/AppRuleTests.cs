@@ -69,14 +69,14 @@ public class AppRuleTests
     }
 
     [Fact]
-    public void UpdateAvailable_RaisesTheBanner_WhichOpensSettingsAndClears()
+    public async Task UpdateAvailable_RaisesTheBanner_WhichOpensSettingsAndClears()
     {
         using var s = new Session();
         var sp = s.App.Services;
         var updates = Coordinator(sp, UpdateCheckStatus.UpdateAvailable);
         var shell = s.App.Loop.Invoke(() => new ShellViewModel(sp.GetRequiredService<IPortalCatalogService>(),
             sp.GetRequiredService<INavigationService>(), sp.GetRequiredService<AppPreferences>(), updates));
-        updates.CheckNowAsync().Wait();
+        await updates.CheckNowAsync();
         s.App.WaitUntilSettled();
         Assert.Equal("One Stop App 1.1.0 is available.", shell.UpdateBanner);
 

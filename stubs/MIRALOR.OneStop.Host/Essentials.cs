@@ -93,52 +93,55 @@ internal sealed class HostFileSystem(HostSettings settings) : IFileSystem
     }
 }
 
-/// <summary>Preferences kept in a JSON file in the data folder.</summary>
+/// <summary>Preferences kept in a JSON file in the data folder, read once and written on each change.</summary>
 internal sealed class HostPreferences(string file) : IPreferences
 {
-    private readonly object _gate = new();
-    private Dictionary<string, string> Load() => File.Exists(file)
+    private readonly Dictionary<string, string> _values = File.Exists(file)
         ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) ?? []
         : [];
 
-    private void Save(Dictionary<string, string> values)
+    private void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, JsonSerializer.Serialize(values));
+        File.WriteAllText(file, JsonSerializer.Serialize(_values));
     }
 
     private static string Key(string key, string? sharedName) => sharedName is null ? key : $"{sharedName}/{key}";
 
     public bool ContainsKey(string key, string? sharedName = null)
     {
-        lock (_gate) return Load().ContainsKey(Key(key, sharedName));
+        lock (_values) return _values.ContainsKey(Key(key, sharedName));
     }
 
     public void Remove(string key, string? sharedName = null)
     {
-        lock (_gate) { var values = Load(); values.Remove(Key(key, sharedName)); Save(values); }
+        lock (_values) { _values.Remove(Key(key, sharedName)); Save(); }
     }
 
     public void Clear(string? sharedName = null)
     {
-        lock (_gate) Save(sharedName is null ? [] : Load().Where(kv => !kv.Key.StartsWith(sharedName + "/")).ToDictionary());
+        lock (_values)
+        {
+            foreach (var key in _values.Keys.Where(k => sharedName is null || k.StartsWith(sharedName + "/")).ToList())
+                _values.Remove(key);
+            Save();
+        }
     }
 
     public void Set<T>(string key, T value, string? sharedName = null)
     {
-        lock (_gate)
+        lock (_values)
         {
-            var values = Load();
-            values[Key(key, sharedName)] = Convert.ToString(value, CultureInfo.InvariantCulture)!;
-            Save(values);
+            _values[Key(key, sharedName)] = Convert.ToString(value, CultureInfo.InvariantCulture)!;
+            Save();
         }
     }
 
     public T Get<T>(string key, T defaultValue, string? sharedName = null)
     {
-        lock (_gate)
+        lock (_values)
         {
-            if (!Load().TryGetValue(Key(key, sharedName), out var text)) return defaultValue;
+            if (!_values.TryGetValue(Key(key, sharedName), out var text)) return defaultValue;
             var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             return (T)Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }

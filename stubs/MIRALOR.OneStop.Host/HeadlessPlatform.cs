@@ -106,7 +106,6 @@ public sealed class HeadlessPlatform
     internal void Report(string what, string text)
     {
         lock (_reports) _reports.Add($"{what}: {text}");
-        Console.Out.Flush();
         OnReport?.Invoke($"({what}: {text})");
     }
 
@@ -140,7 +139,8 @@ public sealed class HeadlessPlatform
     /// <summary>Runs one typed command, lets the app settle and returns what the screen then shows.</summary>
     public string Do(string line)
     {
-        var (verb, rest) = line.Trim().IndexOf(' ') is var i and > 0 ? (line.Trim()[..i], line.Trim()[(i + 1)..].Trim()) : (line.Trim(), "");
+        var words = line.Trim().Split(' ', 2, StringSplitOptions.TrimEntries);
+        var (verb, rest) = (words[0], words.ElementAtOrDefault(1) ?? "");
         var message = Loop.Invoke(() => verb.ToLowerInvariant() switch
         {
             "click" => Click(rest),
@@ -214,7 +214,7 @@ public sealed class HeadlessPlatform
     {
         foreach (var picker in Visible(Window.Page!).OfType<Picker>())
         {
-            var index = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => string.Equals(i, item, StringComparison.OrdinalIgnoreCase)) ?? "\0");
+            var index = picker.Items.ToList().FindIndex(i => string.Equals(i, item, StringComparison.OrdinalIgnoreCase));
             if (index < 0) continue;
             picker.SelectedIndex = index;
             return null;
@@ -290,9 +290,9 @@ public sealed class HeadlessPlatform
         // Rows (a horizontal stack, or a grid whose shown children share one row) read as one line.
         var isRow = element is HorizontalStackLayout
             || (element is Grid && children.Count > 1 && children.Select(Grid.GetRow).Distinct().Count() == 1);
-        if (isRow && children.All(c => Descendants(c).Count(d => Leaf(d) is not null) <= 1))
+        if (isRow && children.All(c => Visible(c).Count(d => Leaf(d) is not null) <= 1))
         {
-            var parts = children.SelectMany(c => Descendants(c)).Select(Leaf).Where(p => p is not null).ToList();
+            var parts = children.SelectMany(Visible).Select(Leaf).Where(p => p is not null).ToList();
             // A sidebar row shows its name on the button and again as a label: show it once.
             parts = parts.Where((p, i) => !parts.Take(i).Any(q => q == $"[{p}]")).ToList();
             if (parts.Count > 0)
@@ -311,10 +311,6 @@ public sealed class HeadlessPlatform
         foreach (var child in children)
             Render(child, text, indent);
     }
-
-    private static IEnumerable<Element> Descendants(Element e) =>
-        e is VisualElement { IsVisible: false } ? [] :
-        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
 
     private static string? Leaf(Element e) => e switch
     {

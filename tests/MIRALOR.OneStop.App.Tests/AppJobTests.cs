@@ -9,8 +9,6 @@ namespace MIRALOR.OneStop.App.Tests;
 
 public class AppJobTests
 {
-    private const string CollapsedSidebarHides = "Version 1.0.0";
-
     [Fact]
     public void A1_Start_ShowsTheWindowFromPackageConfig_AppliesSavedTheme_AndLogsLostErrors()
     {
@@ -47,9 +45,9 @@ public class AppJobTests
         Assert.Contains("[Hotlines]  ▌", screen);
         Assert.DoesNotContain("[Mission & Vision]  ▌", screen);
 
-        Assert.DoesNotContain(CollapsedSidebarHides, s.Do("click Collapse navigation"));
+        Assert.DoesNotContain(Session.ExpandedSidebar, s.Do("click Collapse navigation"));
         Assert.Equal("true", s.Preference("ui.sidebarCollapsed"));
-        Assert.Contains(CollapsedSidebarHides, s.Do("click Expand navigation"));
+        Assert.Contains(Session.ExpandedSidebar, s.Do("click Expand navigation"));
     }
 
     [Fact]
@@ -95,7 +93,7 @@ public class AppJobTests
         Assert.Equal(("1", KeyboardAcceleratorModifiers.Ctrl), (first.KeyboardAccelerators[0].Key, first.KeyboardAccelerators[0].Modifiers));
 
         Assert.Contains("Emergency & campus hotlines", s.Do("click Go > Hotlines"));
-        Assert.DoesNotContain(CollapsedSidebarHides, s.Do("click View > Toggle Sidebar"));
+        Assert.DoesNotContain(Session.ExpandedSidebar, s.Do("click View > Toggle Sidebar"));
     }
 
     [Fact]

@@ -16,19 +16,17 @@ namespace MIRALOR.OneStop.App.Tests;
 
 public class AppRuleTests
 {
-    private const string Expanded = "Version 1.0.0";
-
     [Fact]
     public void Sidebar_CollapsesBelow900_ExpandsOnlyForTheNarrowSpell_AndWideRestoresTheSavedChoice()
     {
         using var s = new Session();
-        Assert.Contains(Expanded, s.Do("resize 900"));
-        Assert.DoesNotContain(Expanded, s.Do("resize 899"));
-        Assert.Contains(Expanded, s.Do("click Expand navigation"));
-        Assert.Contains(Expanded, s.Do("resize 850"));
+        Assert.Contains(Session.ExpandedSidebar, s.Do("resize 900"));
+        Assert.DoesNotContain(Session.ExpandedSidebar, s.Do("resize 899"));
+        Assert.Contains(Session.ExpandedSidebar, s.Do("click Expand navigation"));
+        Assert.Contains(Session.ExpandedSidebar, s.Do("resize 850"));
         Assert.Null(s.Preference("ui.sidebarCollapsed"));
-        Assert.Contains(Expanded, s.Do("resize 1280"));
-        Assert.DoesNotContain(Expanded, s.Do("resize 800"));
+        Assert.Contains(Session.ExpandedSidebar, s.Do("resize 1280"));
+        Assert.DoesNotContain(Session.ExpandedSidebar, s.Do("resize 800"));
     }
 
     [Fact]

@@ -14,6 +14,9 @@ namespace MIRALOR.OneStop.App.Tests;
 
 sealed class Session : IDisposable
 {
+    /// <summary>The sidebar's version line, shown only while the sidebar is expanded.</summary>
+    public const string ExpandedSidebar = "Version 1.0.0";
+
     private readonly string _dir = Directory.CreateTempSubdirectory("onestop-app-").FullName;
     private readonly HttpListener? _site;
 

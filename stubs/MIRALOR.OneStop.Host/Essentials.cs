@@ -148,13 +148,17 @@ internal sealed class HostPreferences(string file) : IPreferences
     }
 }
 
-/// <summary>The system browser: reports what it would open.</summary>
+/// <summary>The system browser and the system installer: report what they would open.</summary>
 internal sealed class HostLauncher(HeadlessPlatform platform) : ILauncher
 {
     public Task<bool> CanOpenAsync(string uri) => Task.FromResult(true);
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
     public Task<bool> OpenAsync(string uri) => OpenAsync(new Uri(uri));
-    public Task<bool> OpenAsync(OpenFileRequest request) => Open(request.File?.FullPath ?? "");
+    public Task<bool> OpenAsync(OpenFileRequest request)
+    {
+        platform.Report("installer opens", request.File?.FullPath ?? "");
+        return Task.FromResult(true);
+    }
     public Task<bool> TryOpenAsync(string uri) => OpenAsync(uri);
     public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     public Task<bool> OpenAsync(Uri uri) => Open(uri.AbsoluteUri);

@@ -49,6 +49,8 @@ public sealed class HeadlessPlatform
     {
         DispatcherProvider.SetCurrent(Loop);
         Essentials.Install(this, Settings);
+        // The formats the Mac build installs; the launcher stands in for the Mac's installer.
+        App.Platform.PlatformUpdateInstaller.SupportedFormats = ["pkg", "dmg"];
 
         var mauiApp = App.MauiProgram.CreateMauiApp();
         Services = mauiApp.Services;

@@ -56,7 +56,10 @@ public class AppJobTests
         using var s = new Session(localPortal: true);
         Assert.Contains("Emergency & campus hotlines", s.Do("click Hotlines"));
         Assert.Contains("Appearance", s.Do("click Settings"));
-        Assert.Contains("Campus Wi-Fi (eduroam) is not available.", s.Do("click Campus Wi-Fi"));
+        var wifi = s.Do("click Campus Wi-Fi");
+        Assert.Contains("system browser opens: https://wifi.miralor.example/eduroam", s.App.Reports);
+        Assert.Contains("Campus Wi-Fi (eduroam) opened in your web browser.", wifi);
+        Assert.Contains("Appearance", wifi);
 
         s.Do("click Student Portal");
         s.WaitFor("web page: Portal Home");

@@ -1,7 +1,7 @@
 /*
  * Tracks the portal section on show, starting from the catalog's default entry, and resolves
  * section ids through the catalog. An unknown id returns false and changes nothing. External
- * entries raise ExternalRequested and leave Current alone, while internal entries replace Current
+ * and EduroamInfo entries raise ExternalRequested and leave Current alone, while internal entries replace Current
  * and raise SectionChanged carrying the old and new entries.
  */
 using MIRALOR.OneStop.Core.Catalog;
@@ -36,7 +36,7 @@ public sealed class NavigationService : INavigationService
     public event EventHandler<SectionChangedEventArgs>? SectionChanged;
 
     /// <summary>
-    /// Raised for external entries; the host decides how to open them so the
+    /// Raised for external and EduroamInfo entries; the host decides how to open them so the
     /// intent is visible rather than hidden behind an opaque method.
     /// </summary>
     public event EventHandler<PortalEntry>? ExternalRequested;
@@ -49,7 +49,7 @@ public sealed class NavigationService : INavigationService
             return false;
         }
 
-        if (entry.Kind == PortalKind.External)
+        if (entry.Kind is PortalKind.External or PortalKind.EduroamInfo)
         {
             // Current stays as it was, so the embedded view keeps its section while the host opens
             // this one elsewhere.

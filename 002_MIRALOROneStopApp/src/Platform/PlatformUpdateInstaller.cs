@@ -1,7 +1,8 @@
 /*
  * Hands a verified update package to the operating system. On Mac Catalyst a disk image or
  * installer package is opened with the system's default handler (Finder mounts a .dmg, Installer
- * opens a .pkg and checks its signature). The plain net10.0 build installs no formats.
+ * opens a .pkg and checks its signature). The plain net10.0 build installs no formats unless the
+ * platform it runs on sets them before MauiProgram.CreateMauiApp().
  */
 using MIRALOR.OneStop.Core.Updates;
 
@@ -13,7 +14,7 @@ public sealed class PlatformUpdateInstaller : IUpdateInstaller
 #if MACCATALYST
     public static IReadOnlyList<string> SupportedFormats { get; } = ["pkg", "dmg"];
 #else
-    public static IReadOnlyList<string> SupportedFormats { get; } = [];
+    public static IReadOnlyList<string> SupportedFormats { get; set; } = [];
 #endif
 
     public bool CanInstall(UpdatePackage package) =>

@@ -1,7 +1,8 @@
 /*
  * The rules the app's jobs rest on: the sidebar's collapse rule across the 900 px breakpoint, the
  * portal view's handling of each navigation decision and of unreachable pages, the update banner
- * and the settings screen's status text for each check result.
+ * the settings screen's status text for each check result, and download then install through
+ * the host's installer.
  */
 using MIRALOR.OneStop.App.Services;
 using MIRALOR.OneStop.App.ViewModels;
@@ -102,6 +103,30 @@ public class AppRuleTests
         Assert.Equal(expected, vm.UpdateStatus);
     }
 
+    [Fact]
+    public void Download_ThenInstall_HandsTheVerifiedPackageToTheInstaller()
+    {
+        using var s = new Session();
+        var sp = s.App.Services;
+        var package = new UpdatePackage { Os = "linux", Arch = "x64", Format = "dmg", Url = new Uri("https://localhost/a.dmg"), Sha256 = "" };
+        var updates = new UpdateCoordinator(new FixedUpdates(new UpdateCheckResult(UpdateCheckStatus.UpdateAvailable,
+                new UpdateManifest { Channel = "stable", Version = "1.1.0" }, package)),
+            sp.GetRequiredService<IUpdateInstaller>(), sp.GetRequiredService<AppPreferences>(), sp.GetRequiredService<IDiagnosticsService>());
+        var vm = s.App.Loop.Invoke(() => new SettingsViewModel(sp.GetRequiredService<AppPreferences>(),
+            updates, sp.GetRequiredService<AppConfiguration>(), sp.GetRequiredService<IBrowserDataService>(),
+            sp.GetRequiredService<BrowserDataEvents>(), sp.GetRequiredService<IDiagnosticsService>(), sp.GetRequiredService<Notifier>()));
+        s.App.Loop.Invoke(() => vm.CheckCommand.Execute(null));
+        s.App.WaitUntilSettled();
+        s.App.Loop.Invoke(() => vm.DownloadCommand.Execute(null));
+        s.App.WaitUntilSettled();
+        Assert.Equal("Version 1.1.0 is downloaded and verified. Ready to install.", vm.UpdateStatus);
+
+        s.App.Loop.Invoke(() => vm.InstallCommand.Execute(null));
+        s.App.WaitUntilSettled();
+        s.Do("answer Install");
+        Assert.Contains(s.App.Reports, r => r.StartsWith("installer opens: " + s.DataDir) && r.EndsWith("a.dmg"));
+    }
+
     private static UpdateCoordinator Coordinator(IServiceProvider sp, UpdateCheckStatus status, string? error = null) => new(
         new FixedUpdates(new UpdateCheckResult(status, new UpdateManifest { Channel = "stable", Version = "1.1.0" }, null, error)),
         sp.GetRequiredService<IUpdateInstaller>(), sp.GetRequiredService<AppPreferences>(), sp.GetRequiredService<IDiagnosticsService>());
@@ -114,6 +139,11 @@ public class AppRuleTests
         public bool IsCheckDue() => true;
         public Task<UpdateCheckResult> CheckAsync(string? channel = null, CancellationToken ct = default) => Task.FromResult(LastResult = result);
         public Task<DownloadedUpdate> DownloadAsync(UpdateCheckResult r, string destinationDirectory,
-            IProgress<DownloadProgress>? progress = null, CancellationToken ct = default) => throw new NotSupportedException();
+            IProgress<DownloadProgress>? progress = null, CancellationToken ct = default)
+        {
+            var path = Path.Combine(Directory.CreateDirectory(destinationDirectory).FullName, "a.dmg");
+            File.WriteAllText(path, "package");
+            return Task.FromResult(new DownloadedUpdate(r.Manifest!, r.Package!, path));
+        }
     }
 }

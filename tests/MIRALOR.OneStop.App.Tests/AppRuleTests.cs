@@ -1,6 +1,6 @@
 /*
  * The rules the app's jobs rest on: the sidebar's collapse rule across the 900 px breakpoint, the
- * portal view's handling of each navigation decision and of unreachable pages, the update banner
+ * portal view's handling of each navigation decision and of unreachable pages, the update banner,
  * the settings screen's status text for each check result, and download then install through
  * the host's installer.
  */

@@ -154,18 +154,14 @@ internal sealed class HostLauncher(HeadlessPlatform platform) : ILauncher
     public Task<bool> CanOpenAsync(string uri) => Task.FromResult(true);
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
     public Task<bool> OpenAsync(string uri) => OpenAsync(new Uri(uri));
-    public Task<bool> OpenAsync(OpenFileRequest request)
-    {
-        platform.Report("installer opens", request.File?.FullPath ?? "");
-        return Task.FromResult(true);
-    }
+    public Task<bool> OpenAsync(OpenFileRequest request) => Open(request.File?.FullPath ?? "", "installer opens");
     public Task<bool> TryOpenAsync(string uri) => OpenAsync(uri);
     public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     public Task<bool> OpenAsync(Uri uri) => Open(uri.AbsoluteUri);
 
-    private Task<bool> Open(string target)
+    private Task<bool> Open(string target, string opener = "system browser opens")
     {
-        platform.Report("system browser opens", target);
+        platform.Report(opener, target);
         return Task.FromResult(true);
     }
 }

@@ -94,10 +94,7 @@ public class AppRuleTests
     public void SettingsStatus_NamesEachCheckResult(UpdateCheckStatus status, string? error, string expected)
     {
         using var s = new Session();
-        var sp = s.App.Services;
-        var vm = s.App.Loop.Invoke(() => new SettingsViewModel(sp.GetRequiredService<AppPreferences>(),
-            Coordinator(sp, status, error), sp.GetRequiredService<AppConfiguration>(), sp.GetRequiredService<IBrowserDataService>(),
-            sp.GetRequiredService<BrowserDataEvents>(), sp.GetRequiredService<IDiagnosticsService>(), sp.GetRequiredService<Notifier>()));
+        var vm = Settings(s, Coordinator(s.App.Services, status, error));
         s.App.Loop.Invoke(() => vm.CheckCommand.Execute(null));
         s.App.WaitUntilSettled();
         Assert.Equal(expected, vm.UpdateStatus);
@@ -107,14 +104,8 @@ public class AppRuleTests
     public void Download_ThenInstall_HandsTheVerifiedPackageToTheInstaller()
     {
         using var s = new Session();
-        var sp = s.App.Services;
         var package = new UpdatePackage { Os = "linux", Arch = "x64", Format = "dmg", Url = new Uri("https://localhost/a.dmg"), Sha256 = "" };
-        var updates = new UpdateCoordinator(new FixedUpdates(new UpdateCheckResult(UpdateCheckStatus.UpdateAvailable,
-                new UpdateManifest { Channel = "stable", Version = "1.1.0" }, package)),
-            sp.GetRequiredService<IUpdateInstaller>(), sp.GetRequiredService<AppPreferences>(), sp.GetRequiredService<IDiagnosticsService>());
-        var vm = s.App.Loop.Invoke(() => new SettingsViewModel(sp.GetRequiredService<AppPreferences>(),
-            updates, sp.GetRequiredService<AppConfiguration>(), sp.GetRequiredService<IBrowserDataService>(),
-            sp.GetRequiredService<BrowserDataEvents>(), sp.GetRequiredService<IDiagnosticsService>(), sp.GetRequiredService<Notifier>()));
+        var vm = Settings(s, Coordinator(s.App.Services, UpdateCheckStatus.UpdateAvailable, package: package));
         s.App.Loop.Invoke(() => vm.CheckCommand.Execute(null));
         s.App.WaitUntilSettled();
         s.App.Loop.Invoke(() => vm.DownloadCommand.Execute(null));
@@ -127,8 +118,17 @@ public class AppRuleTests
         Assert.Contains(s.App.Reports, r => r.StartsWith("installer opens: " + s.DataDir) && r.EndsWith("a.dmg"));
     }
 
-    private static UpdateCoordinator Coordinator(IServiceProvider sp, UpdateCheckStatus status, string? error = null) => new(
-        new FixedUpdates(new UpdateCheckResult(status, new UpdateManifest { Channel = "stable", Version = "1.1.0" }, null, error)),
+    private static SettingsViewModel Settings(Session s, UpdateCoordinator updates)
+    {
+        var sp = s.App.Services;
+        return s.App.Loop.Invoke(() => new SettingsViewModel(sp.GetRequiredService<AppPreferences>(),
+            updates, sp.GetRequiredService<AppConfiguration>(), sp.GetRequiredService<IBrowserDataService>(),
+            sp.GetRequiredService<BrowserDataEvents>(), sp.GetRequiredService<IDiagnosticsService>(), sp.GetRequiredService<Notifier>()));
+    }
+
+    private static UpdateCoordinator Coordinator(IServiceProvider sp, UpdateCheckStatus status, string? error = null,
+        UpdatePackage? package = null) => new(
+        new FixedUpdates(new UpdateCheckResult(status, new UpdateManifest { Channel = "stable", Version = "1.1.0" }, package, error)),
         sp.GetRequiredService<IUpdateInstaller>(), sp.GetRequiredService<AppPreferences>(), sp.GetRequiredService<IDiagnosticsService>());
 
     /// <summary>An update service whose every check ends with the given result.</summary>

@@ -1,8 +1,8 @@
 /*
  * Tracks the portal section on show, starting from the catalog's default entry, and resolves
  * section ids through the catalog. An unknown id returns false and changes nothing. External
- * and EduroamInfo entries raise ExternalRequested and leave Current alone, while internal entries replace Current
- * and raise SectionChanged carrying the old and new entries.
+ * and EduroamInfo entries raise ExternalRequested and leave Current alone, while internal entries
+ * replace Current and raise SectionChanged carrying the old and new entries.
  */
 using MIRALOR.OneStop.Core.Catalog;
 using MIRALOR.OneStop.Core.Models;

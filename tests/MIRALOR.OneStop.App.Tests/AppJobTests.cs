@@ -2,7 +2,9 @@
  * One test for each of the app's jobs (A1–A11), through the app as the host in stubs/ starts it:
  * clicks and dialogs as a user gives them, and what the screen then shows.
  */
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using MIRALOR.OneStop.App.Controls;
 using MIRALOR.OneStop.App.Views;
 
 namespace MIRALOR.OneStop.App.Tests;
@@ -68,9 +70,11 @@ public class AppJobTests
         s.Do("click Hotlines");
         Assert.Contains("web page: Grades", s.Do("click Student Portal"));
 
+        var oldBrowser = s.App.Loop.Invoke(() => s.App.Window.Page!.GetVisualTreeDescendants().OfType<PortalWebView>().Single());
         s.Do("click Settings");
         s.Do("click Clear browsing data");
         s.Do("answer Clear data");
+        Assert.Null(oldBrowser.Handler);
         s.Do("click Student Portal");
         Assert.Contains("web page: Portal Home", s.WaitFor("web page: Portal Home"));
     }
@@ -83,6 +87,21 @@ public class AppJobTests
         Assert.Contains("system browser opens: https://www.miralor.example/", s.App.Reports);
         Assert.Contains("MIRALOR Website opened in your web browser.", screen);
         Assert.Contains("Our Vision", screen);
+
+        typeof(Launcher).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [new NoBrowser()]);
+        Assert.Contains("Your web browser could not be opened.", s.Do("click MIRALOR Website"));
+    }
+
+    /// <summary>A system where no application takes the address.</summary>
+    private sealed class NoBrowser : ILauncher
+    {
+        public Task<bool> CanOpenAsync(string uri) => Task.FromResult(false);
+        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(false);
+        public Task<bool> OpenAsync(string uri) => Task.FromResult(false);
+        public Task<bool> OpenAsync(Uri uri) => Task.FromResult(false);
+        public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
+        public Task<bool> TryOpenAsync(string uri) => Task.FromResult(false);
+        public Task<bool> TryOpenAsync(Uri uri) => Task.FromResult(false);
     }
 
     [Fact]
@@ -149,7 +168,9 @@ public class AppJobTests
 
         s.Do("follow Records");
         Assert.Contains("Sign-in required (HTTP 401)", s.WaitFor("HTTP 401"));
-        Assert.Contains("web page: Portal Home", s.Do("click Back"));
+        var back = s.Do("click Back");
+        Assert.Contains("web page: Portal Home", back);
+        Assert.DoesNotContain("HTTP 401", back);
     }
 
     [Fact]
@@ -169,6 +190,10 @@ public class AppJobTests
         Assert.Contains(s.App.Reports, r => r.StartsWith("clipboard: One Stop App 1.0.0") && r.Contains("catalog 2026.12-1"));
         Assert.Contains("---- Dialog: Clear browsing data", s.Do("click Clear browsing data"));
         Assert.Contains("Browsing data cleared.", s.Do("answer Clear data"));
+
+        var light = s.App.Loop.Invoke(() => ((Layout)new SettingsView().Content).OfType<Button>().First(b => b.Text == "Light"));
+        s.App.Loop.Invoke(() => light.Command.Execute(light.CommandParameter));
+        Assert.Equal("Light", s.Preference("ui.theme"));
     }
 
     [Fact]

@@ -2,7 +2,7 @@
  * The rules the app's jobs rest on: the sidebar's collapse rule across the 900 px breakpoint, the
  * portal view's handling of each navigation decision and of unreachable pages, the update banner,
  * the settings screen's status text for each check result, and download then install through
- * the host's installer.
+ * the host's installer until a later check retires the download.
  */
 using MIRALOR.OneStop.App.Services;
 using MIRALOR.OneStop.App.ViewModels;
@@ -31,7 +31,7 @@ public class AppRuleTests
     }
 
     [Fact]
-    public void PortalLinks_SignInHandedOut_MailAsked_OtherSchemesRefused_AllowedPopupsReplayedInPlace()
+    public void PortalLinks_SignInHandedOut_MailAsked_OtherSchemesRefused_UntrustedHostNamed_AllowedPopupsReplayedInPlace()
     {
         using var s = new Session(localPortal: true);
         s.Do("click Student Portal");
@@ -47,6 +47,9 @@ public class AppRuleTests
         Assert.DoesNotContain("---- Dialog", screen);
         Assert.Contains("web page: Portal Home", screen);
         Assert.DoesNotContain(s.App.Reports, r => r.Contains("ftp:") || r.Contains("mailto:"));
+
+        s.Do("follow Secure");
+        Assert.Contains("The security certificate for localhost could not be verified", s.WaitFor("Connection not trusted"));
 
         s.Do("follow Grades in new window");
         Assert.Contains("web page: Grades", s.WaitFor("web page: Grades"));
@@ -101,11 +104,12 @@ public class AppRuleTests
     }
 
     [Fact]
-    public void Download_ThenInstall_HandsTheVerifiedPackageToTheInstaller()
+    public void Download_ThenInstall_HandsTheVerifiedPackageToTheInstaller_UntilANewCheckRetiresIt()
     {
         using var s = new Session();
         var package = new UpdatePackage { Os = "linux", Arch = "x64", Format = "dmg", Url = new Uri("https://localhost/a.dmg"), Sha256 = "" };
-        var vm = Settings(s, Coordinator(s.App.Services, UpdateCheckStatus.UpdateAvailable, package: package));
+        var updates = Coordinator(s.App.Services, UpdateCheckStatus.UpdateAvailable, package: package);
+        var vm = Settings(s, updates);
         s.App.Loop.Invoke(() => vm.CheckCommand.Execute(null));
         s.App.WaitUntilSettled();
         s.App.Loop.Invoke(() => vm.DownloadCommand.Execute(null));
@@ -116,6 +120,11 @@ public class AppRuleTests
         s.App.WaitUntilSettled();
         s.Do("answer Install");
         Assert.Contains(s.App.Reports, r => r.StartsWith("installer opens: " + s.DataDir) && r.EndsWith("a.dmg"));
+
+        ((FixedUpdates)updates.Service).Result = new UpdateCheckResult(UpdateCheckStatus.UpToDate, new UpdateManifest { Channel = "stable", Version = "1.0.0" });
+        s.App.Loop.Invoke(() => vm.CheckCommand.Execute(null));
+        s.App.WaitUntilSettled();
+        Assert.Equal(("You have the latest version.", false), (vm.UpdateStatus, vm.CanInstall));
     }
 
     private static SettingsViewModel Settings(Session s, UpdateCoordinator updates)
@@ -134,10 +143,11 @@ public class AppRuleTests
     /// <summary>An update service whose every check ends with the given result.</summary>
     private sealed class FixedUpdates(UpdateCheckResult result) : IUpdateService
     {
+        public UpdateCheckResult Result { get; set; } = result;
         public SemanticVersion CurrentVersion => new(1, 0, 0);
         public UpdateCheckResult? LastResult { get; private set; }
         public bool IsCheckDue() => true;
-        public Task<UpdateCheckResult> CheckAsync(string? channel = null, CancellationToken ct = default) => Task.FromResult(LastResult = result);
+        public Task<UpdateCheckResult> CheckAsync(string? channel = null, CancellationToken ct = default) => Task.FromResult(LastResult = Result);
         public Task<DownloadedUpdate> DownloadAsync(UpdateCheckResult r, string destinationDirectory,
             IProgress<DownloadProgress>? progress = null, CancellationToken ct = default)
         {

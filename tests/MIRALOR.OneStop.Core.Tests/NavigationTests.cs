@@ -1,6 +1,6 @@
 /*
- * The rules navigation rests on: the order of NavigationPolicy's checks, HostMatcher patterns, and
- * NavigationService's handling of unknown, external and current entries.
+ * The rules navigation rests on: the order of NavigationPolicy's checks, HostMatcher patterns,
+ * NavigationService's handling of unknown, external and current entries, and the default entry.
  */
 using MIRALOR.OneStop.Core.Catalog;
 using MIRALOR.OneStop.Core.Models;
@@ -65,5 +65,16 @@ public class NavigationTests
         Assert.Equal("lib", nav.Current.Id);
         Assert.True(nav.NavigateTo("lib"));
         Assert.Equal(0, sections);
+    }
+
+    [Fact]
+    public async Task Default_entry_that_opens_outside_the_app_falls_back_to_the_first_in_app_entry()
+    {
+        var json = Samples.CatalogJson.Replace("\"defaultEntryId\": \"lib\"", "\"defaultEntryId\": \"ext\"")
+            .Replace("\"kind\": \"External\"", "\"kind\": \"EduroamInfo\"");
+
+        var service = await PortalCatalogService.LoadAsync(Samples.Stream(json));
+
+        Assert.Equal("lms", service.DefaultEntry.Id);
     }
 }

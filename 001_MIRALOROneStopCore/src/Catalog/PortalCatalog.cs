@@ -32,7 +32,7 @@ public sealed class PortalCatalogService : IPortalCatalogService
         var duplicate = catalog.Entries.GroupBy(e => e.Id, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
         if (duplicate is not null) throw new InvalidDataException($"The portal catalog lists '{duplicate.Key}' twice.");
         Catalog = catalog;
-        DefaultEntry = (catalog.DefaultEntryId is { } id && Find(id) is { Kind: not PortalKind.External } named ? named : null)
+        DefaultEntry = (catalog.DefaultEntryId is { } id && Find(id) is { Kind: PortalKind.InApp } named ? named : null)
             ?? catalog.Entries.FirstOrDefault(e => e.Kind == PortalKind.InApp)
             ?? throw new InvalidDataException("The portal catalog has no in-app entry to start with.");
     }

@@ -112,6 +112,9 @@ public sealed class UpdateCoordinator
         try
         {
             var result = await _updates.CheckAsync(null, ct);
+            // A completed check that offers another package (or none) retires the earlier download.
+            if (Downloaded is not null && result.Status != UpdateCheckStatus.Failed && result.Package != Downloaded.Package)
+                Downloaded = null;
             StateChanged?.Invoke(this, EventArgs.Empty);
             if (result.Status == UpdateCheckStatus.UpdateAvailable)
                 UpdateAvailable?.Invoke(this, result);

@@ -116,7 +116,7 @@ public partial class MainPage : ContentPage
         {
             ContentHost.Children.Remove(view);
             _views.Remove(id);
-            (view as VisualElement)?.Handler?.DisconnectHandler();
+            view.DisconnectHandlers();
         }
         // Only an in-app current section needs a fresh browser; ShowSection finds no cached view
         // and creates one.
@@ -130,7 +130,8 @@ public partial class MainPage : ContentPage
         if (entry.Url is null) return;
         try
         {
-            await Launcher.Default.OpenAsync(entry.Url);
+            if (!await Launcher.Default.OpenAsync(entry.Url))
+                throw new InvalidOperationException("No application opened the address.");
             _notifier.Show($"{entry.DisplayName} opened in your web browser.");
         }
         catch (Exception ex)

@@ -78,8 +78,8 @@ public sealed class MissionVisionView : ContentView
                 FontSize = 16,
                 FontAttributes = FontAttributes.Bold,
             });
-            // The tagline is optional; when it is null the title block has just two lines.
-            if (content.Tagline is not null)
+            // The tagline is optional; when it is empty the title block has just two lines.
+            if (!string.IsNullOrEmpty(content.Tagline))
             {
                 text.Add(new Label { Text = content.Tagline, Style = Res<Style>("Muted"), FontSize = 14 });
             }

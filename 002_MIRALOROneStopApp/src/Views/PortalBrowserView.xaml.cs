@@ -58,10 +58,12 @@ public partial class PortalBrowserView : ContentView
     bool _confirming;
     /// <summary>
     /// The last page the web view reported as navigated. It stays null until the first navigation
-    /// completes, and Reload, OpenInBrowserAsync and the certificate message fall back to the entry
-    /// URL or a full restart while it is null.
+    /// completes, and Reload and OpenInBrowserAsync fall back to the entry URL or a full restart
+    /// while it is null.
     /// </summary>
     Uri? _currentUrl;
+    /// <summary>The target of the latest allowed navigation, which the certificate message names.</summary>
+    Uri? _pendingUrl;
 
     public PortalBrowserView(PortalEntry entry, NavigationPolicy policy,
         IConnectivityService connectivity, IDiagnosticsService diag, Notifier notifier)
@@ -93,7 +95,7 @@ public partial class PortalBrowserView : ContentView
         Browser.CertificateError += (_, _) => ShowError(
             LockIcon,
             "Connection not trusted",
-            $"The security certificate for {_currentUrl?.Host ?? _entry.Url?.Host} could not be verified, " +
+            $"The security certificate for {(_pendingUrl ?? _currentUrl ?? _entry.Url)?.Host} could not be verified, " +
             "so the page was not loaded. Please report this to the DTO help desk.",
             allowRetry: true);
         Browser.DownloadCompleted += (_, name) => _notifier.Show($"Downloaded “{name}” to your Downloads folder.");
@@ -213,8 +215,10 @@ public partial class PortalBrowserView : ContentView
         var decision = _policy.Evaluate(_entry, uri);
         if (decision.Action == NavigationAction.Allow)
         {
-            // Allowed navigations restart the loading bar and timeout, including link clicks
-            // inside the page.
+            // Allowed navigations clear the access banner of the page before and restart the
+            // loading bar and timeout, including link clicks inside the page.
+            _pendingUrl = uri;
+            AccessBanner.IsVisible = false;
             ShowLoading();
             return;
         }
@@ -249,8 +253,8 @@ public partial class PortalBrowserView : ContentView
         switch (decision.Action)
         {
             case NavigationAction.OpenExternal:
-                await Launcher.Default.OpenAsync(uri);
-                _notifier.Show("This sign-in or page opened in your web browser.");
+                if (await Launcher.Default.OpenAsync(uri))
+                    _notifier.Show("This sign-in or page opened in your web browser.");
                 break;
 
             case NavigationAction.ConfirmExternal:

@@ -24,8 +24,8 @@ public partial class SettingsView : ContentView
         // attached inside Bound before a child joins the stack start resolving once it is
         // inserted. Paths use nameof on the view-model type, so renaming a property there breaks
         // the build instead of leaving a binding that resolves to nothing. The three theme buttons
-        // share SetThemeCommand and differ only in CommandParameter: false for light, true for
-        // dark, null for system. Switch.IsToggled and Picker.SelectedIndex bind two-way by
+        // share SetThemeCommand and differ only in CommandParameter, the ThemePreference name
+        // that SetTheme reads. Switch.IsToggled and Picker.SelectedIndex bind two-way by
         // default, so user changes write AutoCheck and ChannelIndex back.
         Content = new VerticalStackLayout
         {
@@ -36,11 +36,11 @@ public partial class SettingsView : ContentView
 
                 // THEME SETTINGS
                 new Label { Text = "Appearance", FontSize = 18, Margin = new Thickness(0, 20, 0, 10) },
-                Bound(new Button { Text = "Light", CommandParameter = false }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
+                Bound(new Button { Text = "Light", CommandParameter = "Light" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
                 Bound(new Label { Text = "Light enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsLightTheme))),
-                Bound(new Button { Text = "Dark", CommandParameter = true }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
+                Bound(new Button { Text = "Dark", CommandParameter = "Dark" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
                 Bound(new Label { Text = "Dark enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsDarkTheme))),
-                Bound(new Button { Text = "System", CommandParameter = null }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
+                Bound(new Button { Text = "System", CommandParameter = "System" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
                 Bound(new Label { Text = "System enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsSystemTheme))),
 
                 // VERSION

@@ -120,7 +120,10 @@ sealed class Session : IDisposable
         {
             while (true)
             {
-                using var client = await listener.AcceptTcpClientAsync();
+                TcpClient accepted;
+                try { accepted = await listener.AcceptTcpClientAsync(); }
+                catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { return; }
+                using var client = accepted;
                 try { await new SslStream(client.GetStream()).AuthenticateAsServerAsync(certificate); }
                 catch (Exception ex) when (ex is IOException or AuthenticationException) { }
             }

@@ -51,7 +51,7 @@ public partial class MainPage : ContentPage
         _notifier = notifier;
         _services = services;
         BindingContext = vm;
-        // Both sidebar lists draw their rows with the code-built template in MainPage.3.xaml.cs.
+        // Both sidebar lists draw their rows with the code-built template in MainPage.SidebarRow.cs.
         BindableLayout.SetItemTemplate(myList, new DataTemplate(LoadDataTemplate));
         BindableLayout.SetItemTemplate(BottomList, new DataTemplate(LoadDataTemplate));
 

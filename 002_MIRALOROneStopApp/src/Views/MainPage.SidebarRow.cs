@@ -1,6 +1,6 @@
 /*
  * Builds, in code, the visual tree for one sidebar row and resolves theme colours by resource key.
- * LoadDataTemplate layers a full-width button, a bound background, an accent bar, an icon and a
+ * CreateSidebarRow layers a full-width button, a bound background, an accent bar, an icon and a
  * name label in a three-column grid, binding each to the row's view model. Hover events on the row
  * go to the page's item pointer handlers. FindResourceValue is called while each row is built, so
  * a missing key makes row construction throw.
@@ -17,7 +17,7 @@ namespace MIRALOR.OneStop.App.Views {
     public partial class MainPage : ContentPage {
 
         // Builds one row of the sidebar; the binding context is a SidebarItemViewModel.
-        internal object LoadDataTemplate() {
+        internal object CreateSidebarRow() {
             // Column widths of 6, 40 and star give the selection bar, the centred 20x20 icon and
             // the name its own space, and the name takes whatever width is left.
             var grid = new Grid {

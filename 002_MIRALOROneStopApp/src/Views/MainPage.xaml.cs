@@ -52,8 +52,8 @@ public partial class MainPage : ContentPage
         _services = services;
         BindingContext = vm;
         // Both sidebar lists draw their rows with the code-built template in MainPage.SidebarRow.cs.
-        BindableLayout.SetItemTemplate(myList, new DataTemplate(LoadDataTemplate));
-        BindableLayout.SetItemTemplate(BottomList, new DataTemplate(LoadDataTemplate));
+        BindableLayout.SetItemTemplate(MainList, new DataTemplate(CreateSidebarRow));
+        BindableLayout.SetItemTemplate(BottomList, new DataTemplate(CreateSidebarRow));
 
         SizeChanged += (_, _) => _vm.OnWidthChanged(Width);
         nav.SectionChanged += (_, e) => ShowSection(e.Current);

@@ -8,7 +8,7 @@
  */
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using CustomSettings = MIRALOR.OneStop.App.ViewModels.SettingsViewModel;
+using MIRALOR.OneStop.App.ViewModels;
 
 namespace MIRALOR.OneStop.App.Views;
 
@@ -29,55 +29,55 @@ public partial class SettingsView : ContentView
         // default, so user changes write AutoCheck and ChannelIndex back.
         Content = new VerticalStackLayout
         {
-            BindingContext = CustomSettings.Instance,
+            BindingContext = SettingsViewModel.Instance,
             Children =
             {
                 new Label { Text = "Settings", FontSize = 24, FontAttributes = FontAttributes.Bold },
 
                 // THEME SETTINGS
                 new Label { Text = "Appearance", FontSize = 18, Margin = new Thickness(0, 20, 0, 10) },
-                Bound(new Button { Text = "Light", CommandParameter = "Light" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
-                Bound(new Label { Text = "Light enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsLightTheme))),
-                Bound(new Button { Text = "Dark", CommandParameter = "Dark" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
-                Bound(new Label { Text = "Dark enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsDarkTheme))),
-                Bound(new Button { Text = "System", CommandParameter = "System" }, (Button.CommandProperty, nameof(CustomSettings.SetThemeCommand))),
-                Bound(new Label { Text = "System enabled" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsSystemTheme))),
+                Bound(new Button { Text = "Light", CommandParameter = "Light" }, (Button.CommandProperty, nameof(SettingsViewModel.SetThemeCommand))),
+                Bound(new Label { Text = "Light enabled" }, (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsLightTheme))),
+                Bound(new Button { Text = "Dark", CommandParameter = "Dark" }, (Button.CommandProperty, nameof(SettingsViewModel.SetThemeCommand))),
+                Bound(new Label { Text = "Dark enabled" }, (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsDarkTheme))),
+                Bound(new Button { Text = "System", CommandParameter = "System" }, (Button.CommandProperty, nameof(SettingsViewModel.SetThemeCommand))),
+                Bound(new Label { Text = "System enabled" }, (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsSystemTheme))),
 
                 // VERSION
                 new Label { Text = "Version", FontSize = 18, Margin = new Thickness(0, 30, 0, 10) },
-                Bound(new Label { Text = "Version:" }, (Label.TextProperty, nameof(CustomSettings.CurrentVersion))),
-                Bound(new Label { Text = "Last Checked:" }, (Label.TextProperty, nameof(CustomSettings.LastChecked))),
-                Bound(new Button { Text = "Check for updates" }, (Button.CommandProperty, nameof(CustomSettings.CheckCommand))),
-                Bound(new Label { Text = "Update status:" }, (Label.TextProperty, nameof(CustomSettings.UpdateStatus))),
-                Bound(new Label(), (Label.TextProperty, nameof(CustomSettings.UpdateStatus))),
+                Bound(new Label { Text = "Version:" }, (Label.TextProperty, nameof(SettingsViewModel.CurrentVersion))),
+                Bound(new Label { Text = "Last Checked:" }, (Label.TextProperty, nameof(SettingsViewModel.LastChecked))),
+                Bound(new Button { Text = "Check for updates" }, (Button.CommandProperty, nameof(SettingsViewModel.CheckCommand))),
+                Bound(new Label { Text = "Update status:" }, (Label.TextProperty, nameof(SettingsViewModel.UpdateStatus))),
+                Bound(new Label(), (Label.TextProperty, nameof(SettingsViewModel.UpdateStatus))),
 
                 // UPDATES
                 new Label { Text = "Updates", FontSize = 18, Margin = new Thickness(0, 30, 0, 10) },
-                Bound(new ActivityIndicator(), (ActivityIndicator.IsRunningProperty, nameof(CustomSettings.IsBusy)), (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsBusy))),
-                Bound(new Label { Text = "Release notes available" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.HasReleaseNotes))),
-                Bound(new Label { Text = "Release notes:" }, (Label.TextProperty, nameof(CustomSettings.ReleaseNotes))),
-                Bound(new Button { Text = "Release notes URL" }, (Button.CommandProperty, nameof(CustomSettings.OpenReleaseNotesCommand)), (VisualElement.IsVisibleProperty, nameof(CustomSettings.HasReleaseNotesUrl))),
-                Bound(new Label { Text = "Downloading" }, (VisualElement.IsVisibleProperty, nameof(CustomSettings.IsDownloading))),
-                Bound(new Label { Text = "Progress" }, (Label.TextProperty, nameof(CustomSettings.DownloadProgress))),
-                Bound(new Label { Text = "Download status:" }, (Label.TextProperty, nameof(CustomSettings.DownloadText))),
-                Bound(new Button { Text = "Cancel download" }, (Button.CommandProperty, nameof(CustomSettings.CancelDownloadCommand))),
-                Bound(new Button { Text = "Download" }, (Button.CommandProperty, nameof(CustomSettings.DownloadCommand)), (VisualElement.IsEnabledProperty, nameof(CustomSettings.CanDownload))),
-                Bound(new Button { Text = "Install" }, (Button.CommandProperty, nameof(CustomSettings.InstallCommand)), (VisualElement.IsEnabledProperty, nameof(CustomSettings.CanInstall))),
+                Bound(new ActivityIndicator(), (ActivityIndicator.IsRunningProperty, nameof(SettingsViewModel.IsBusy)), (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsBusy))),
+                Bound(new Label { Text = "Release notes available" }, (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.HasReleaseNotes))),
+                Bound(new Label { Text = "Release notes:" }, (Label.TextProperty, nameof(SettingsViewModel.ReleaseNotes))),
+                Bound(new Button { Text = "Release notes URL" }, (Button.CommandProperty, nameof(SettingsViewModel.OpenReleaseNotesCommand)), (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.HasReleaseNotesUrl))),
+                Bound(new Label { Text = "Downloading" }, (VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsDownloading))),
+                Bound(new Label { Text = "Progress" }, (Label.TextProperty, nameof(SettingsViewModel.DownloadProgress))),
+                Bound(new Label { Text = "Download status:" }, (Label.TextProperty, nameof(SettingsViewModel.DownloadText))),
+                Bound(new Button { Text = "Cancel download" }, (Button.CommandProperty, nameof(SettingsViewModel.CancelDownloadCommand))),
+                Bound(new Button { Text = "Download" }, (Button.CommandProperty, nameof(SettingsViewModel.DownloadCommand)), (VisualElement.IsEnabledProperty, nameof(SettingsViewModel.CanDownload))),
+                Bound(new Button { Text = "Install" }, (Button.CommandProperty, nameof(SettingsViewModel.InstallCommand)), (VisualElement.IsEnabledProperty, nameof(SettingsViewModel.CanInstall))),
                 new Label { Text = "Auto-check" },
-                Bound(new Switch(), (Switch.IsToggledProperty, nameof(CustomSettings.AutoCheck))),
-                Bound(new Picker(), (Picker.ItemsSourceProperty, nameof(CustomSettings.Channels)), (Picker.SelectedIndexProperty, nameof(CustomSettings.ChannelIndex))),
+                Bound(new Switch(), (Switch.IsToggledProperty, nameof(SettingsViewModel.AutoCheck))),
+                Bound(new Picker(), (Picker.ItemsSourceProperty, nameof(SettingsViewModel.Channels)), (Picker.SelectedIndexProperty, nameof(SettingsViewModel.ChannelIndex))),
 
                 // DATA
                 new Label { Text = "Data", FontSize = 18, Margin = new Thickness(0, 30, 0, 10) },
-                Bound(new Button { Text = "Clear all data" }, (Button.CommandProperty, nameof(CustomSettings.ClearDataCommand))),
-                Bound(new Label { Text = "Log location:" }, (Label.TextProperty, nameof(CustomSettings.LogLocation))),
-                Bound(new Button { Text = "Copy diagnostics to clipboard" }, (Button.CommandProperty, nameof(CustomSettings.CopyDiagnosticsCommand))),
+                Bound(new Button { Text = "Clear all data" }, (Button.CommandProperty, nameof(SettingsViewModel.ClearDataCommand))),
+                Bound(new Label { Text = "Log location:" }, (Label.TextProperty, nameof(SettingsViewModel.LogLocation))),
+                Bound(new Button { Text = "Copy diagnostics to clipboard" }, (Button.CommandProperty, nameof(SettingsViewModel.CopyDiagnosticsCommand))),
 
                 // OTHER
                 new Label { Text = "Other", FontSize = 18, Margin = new Thickness(0, 30, 0, 10) },
-                Bound(new Label { Text = "App version:" }, (Label.TextProperty, nameof(CustomSettings.CurrentVersion))),
-                Bound(new Label { Text = "Catalog version:" }, (Label.TextProperty, nameof(CustomSettings.CatalogVersion))),
-                Bound(new Label { Text = "Platform:" }, (Label.TextProperty, nameof(CustomSettings.Platform))),
+                Bound(new Label { Text = "App version:" }, (Label.TextProperty, nameof(SettingsViewModel.CurrentVersion))),
+                Bound(new Label { Text = "Catalog version:" }, (Label.TextProperty, nameof(SettingsViewModel.CatalogVersion))),
+                Bound(new Label { Text = "Platform:" }, (Label.TextProperty, nameof(SettingsViewModel.Platform))),
             }
         };
     }

@@ -7,14 +7,12 @@
  */
 namespace MIRALOR.OneStop.App;
 
-using System.Net.Http.Headers;
 using Microsoft.Extensions.DependencyInjection;
 using MIRALOR.OneStop.App.Controls;
 using MIRALOR.OneStop.App.Platform;
 using MIRALOR.OneStop.App.Services;
 using MIRALOR.OneStop.App.ViewModels;
 using MIRALOR.OneStop.App.Views;
-using MIRALOR.OneStop.Core;
 using MIRALOR.OneStop.Core.Catalog;
 using MIRALOR.OneStop.Core.Diagnostics;
 using MIRALOR.OneStop.Core.Navigation;
@@ -23,11 +21,11 @@ using MIRALOR.OneStop.Core.Updates;
 
 public static class MauiProgram
 {
-    public static Microsoft.Maui.Hosting.MauiApp CreateMauiApp()
+    public static MauiApp CreateMauiApp()
     {
-        var builder = Microsoft.Maui.Hosting.MauiApp.CreateBuilder(true);
+        var builder = MauiApp.CreateBuilder(true);
         builder.UseMauiApp<App>()
-            .ConfigureMauiHandlers(h => h.AddHandler<PortalWebView, Platform.PortalWebViewHandler>());
+            .ConfigureMauiHandlers(h => h.AddHandler<PortalWebView, PortalWebViewHandler>());
 
         // Runs the async load on the thread pool and blocks until it finishes, so its
         // continuations do not need the blocked caller's context. A load failure is rethrown here
@@ -47,7 +45,7 @@ public static class MauiProgram
         // The factory puts the log directory under the app-data folder and defers construction
         // until first resolution.
         services.AddSingleton<IDiagnosticsService>(_ =>
-            new DiagnosticsService(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "logs")));
+            new DiagnosticsService(Path.Combine(FileSystem.AppDataDirectory, "logs")));
 
         services.AddSingleton<IConnectivityService, MauiConnectivityService>();
 
@@ -55,7 +53,7 @@ public static class MauiProgram
         {
             // Raises HttpClient's default 100-second timeout to ten minutes. This single client is
             // shared by everything that resolves HttpClient, including the update service.
-            var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+            var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd($"MIRALOR-OneStop/{AppVersion.Current}");
             return http;
         });
@@ -65,7 +63,7 @@ public static class MauiProgram
         // An explicit factory is needed because the update settings, the version and the target
         // are plain values rather than container services.
         services.AddSingleton<IUpdateService>(sp => new UpdateService(
-            sp.GetRequiredService<System.Net.Http.HttpClient>(),
+            sp.GetRequiredService<HttpClient>(),
             config.Updates, AppVersion.Current, platformTarget,
             sp.GetRequiredService<AppPreferences>(), sp.GetRequiredService<IDiagnosticsService>()));
         services.AddSingleton<IUpdateInstaller, PlatformUpdateInstaller>();

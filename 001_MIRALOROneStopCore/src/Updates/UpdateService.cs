@@ -7,7 +7,6 @@
  * while hashing and counting bytes, and renames the file only after the SHA-256 matches. The
  * last-check time kept in AppPreferences drives IsCheckDue.
  */
-using System.IO;
 using System.Security.Cryptography;
 using MIRALOR.OneStop.Core.Catalog;
 using MIRALOR.OneStop.Core.Diagnostics;

@@ -9,6 +9,7 @@
  */
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
+using MIRALOR.OneStop.Core.Diagnostics;
 using MIRALOR.OneStop.Core.Services;
 using MIRALOR.OneStop.Core.Versioning;
 using MIRALOR.OneStop.Core.Updates;
@@ -61,15 +62,15 @@ public sealed class UpdateCoordinator
     private readonly IUpdateService _updates;
     private readonly IUpdateInstaller _installer;
     private readonly AppPreferences _preferences;
-    private readonly MIRALOR.OneStop.Core.Diagnostics.IDiagnosticsService _diagnostics;
-    private Microsoft.Maui.Dispatching.IDispatcherTimer? _timer;
+    private readonly IDiagnosticsService _diagnostics;
+    private IDispatcherTimer? _timer;
     /// <summary>
     /// Holds 1 while a check runs and 0 otherwise, and is swapped atomically in CheckNowAsync.
     /// </summary>
     private int _checking;
 
     public UpdateCoordinator(IUpdateService updates, IUpdateInstaller installer, AppPreferences preferences,
-        MIRALOR.OneStop.Core.Diagnostics.IDiagnosticsService diagnostics)
+        IDiagnosticsService diagnostics)
     {
         _updates = updates;
         _installer = installer;
@@ -83,7 +84,7 @@ public sealed class UpdateCoordinator
     public UpdateCheckResult? LastResult => _updates.LastResult;
     public DownloadedUpdate? Downloaded { get; private set; }
 
-    public void Start(Microsoft.Maui.Dispatching.IDispatcher dispatcher)
+    public void Start(IDispatcher dispatcher)
     {
         // The first check is started without awaiting it, so Start returns without waiting on it.
         _ = AutoCheckAsync();

@@ -10,9 +10,9 @@ namespace MIRALOR.OneStop.App.ViewModels;
 
 public abstract class ObservableObject : INotifyPropertyChanged
 {
-    public event PropertyChangedEventHandler PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
-    protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string name = null)
+    protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string? name = null)
     {
         // Equal values return false and raise nothing, so a two-way binding writing back an
         // unchanged value causes no further notification.
@@ -25,6 +25,6 @@ public abstract class ObservableObject : INotifyPropertyChanged
         return true;
     }
 
-    protected void OnPropertyChanged([CallerMemberName] string name = null)
+    protected void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

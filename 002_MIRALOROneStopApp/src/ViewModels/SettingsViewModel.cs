@@ -15,7 +15,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
 using MIRALOR.OneStop.App.Services;
-using MIRALOR.OneStop.App.ViewModels;
 using MIRALOR.OneStop.Core.Diagnostics;
 using MIRALOR.OneStop.Core.Models;
 using MIRALOR.OneStop.Core.Services;

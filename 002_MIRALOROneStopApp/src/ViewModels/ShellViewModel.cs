@@ -81,7 +81,7 @@ public sealed class ShellViewModel : ObservableObject
     /// <summary>
     /// Marks the given item as hovered and resets all other items.
     /// </summary>
-    public void SetHovered(SidebarItemViewModel item)
+    public void SetHovered(SidebarItemViewModel? item)
     {
         // Reference equality leaves at most one item hovered. An item not in either list clears
         // every hover.

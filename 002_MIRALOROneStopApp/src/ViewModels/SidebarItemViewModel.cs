@@ -60,7 +60,7 @@ public sealed class SidebarItemViewModel : ObservableObject
     {
         get
         {
-            var dark = Application.Current?.RequestedTheme == Microsoft.Maui.ApplicationModel.AppTheme.Dark;
+            var dark = Application.Current?.RequestedTheme == AppTheme.Dark;
             // Selection outranks hover, so a hovered selected tile keeps the selected colour.
             if (IsSelected) return Color.FromArgb(dark ? "#1F3556" : "#E3ECF8");   // selected blue tile
             if (IsHovered) return Color.FromArgb(dark ? "#1A2638" : "#EEF2F8");    // hover alternate tile

@@ -59,7 +59,7 @@ namespace MIRALOR.OneStop.App.Views {
             // from swallowing clicks.
             var background = new Border {
                 StrokeThickness = 0,
-                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(6, 6, 6, 6) },
+                StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(6) },
                 InputTransparent = true
             };
             Grid.SetColumnSpan(background, 3);

@@ -138,7 +138,7 @@ public partial class MainPage : ContentPage
         {
             // On failure the user gets a dialog instead of the success notice.
             _diag.Warn($"Could not open {entry.Id} externally", ex);
-            await Services.Dialogs.AlertAsync(entry.DisplayName, "Your web browser could not be opened.");
+            await Dialogs.AlertAsync(entry.DisplayName, "Your web browser could not be opened.");
         }
     }
 

@@ -7,6 +7,7 @@
  * children so a later size change can rebuild every pair as one column or two. Styles are fetched
  * by key from the application resources as each element is created.
  */
+using Microsoft.Maui.Controls.Shapes;
 using MIRALOR.OneStop.App.Controls;
 using MIRALOR.OneStop.App.Services;
 using MIRALOR.OneStop.Core.Models;
@@ -289,7 +290,7 @@ public sealed class MissionVisionView : ContentView
                 WidthRequest = 32,
                 HeightRequest = 32,
                 StrokeThickness = 0,
-                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 8 },
+                StrokeShape = new RoundRectangle { CornerRadius = 8 },
                 VerticalOptions = LayoutOptions.Start,
                 Content = new Label
                 {
@@ -326,14 +327,14 @@ public sealed class MissionVisionView : ContentView
         // invariant culture and scaled uniformly into 26×26.
         var icon = new Microsoft.Maui.Controls.Shapes.Path
         {
-            Data = (Microsoft.Maui.Controls.Shapes.Geometry)new Microsoft.Maui.Controls.Shapes.PathGeometryConverter()
+            Data = (Geometry)new PathGeometryConverter()
                 .ConvertFromInvariantString(AppIcons.ForKey(entry.Icon))!,
             WidthRequest = 26,
             HeightRequest = 26,
-            Aspect = Microsoft.Maui.Controls.Stretch.Uniform,
+            Aspect = Stretch.Uniform,
             HorizontalOptions = LayoutOptions.Start,
             InputTransparent = true,
-        }.Also(p => p.SetAppThemeColor(Microsoft.Maui.Controls.Shapes.Shape.FillProperty, Color.FromArgb("#174578"), Color.FromArgb("#7FB0EA")));
+        }.Also(p => p.SetAppThemeColor(Shape.FillProperty, Color.FromArgb("#174578"), Color.FromArgb("#7FB0EA")));
 
         // The text stack is input-transparent so taps fall through to the button beneath it.
         var text = new VerticalStackLayout { Spacing = 4, InputTransparent = true };
@@ -384,12 +385,12 @@ public sealed class MissionVisionView : ContentView
         };
 
         // One hover highlight shared by mouse, trackpad and pen pointers.
-        var pointer = new Microsoft.Maui.Controls.PointerGestureRecognizer();
+        var pointer = new PointerGestureRecognizer();
         // Assigning Stroke directly replaces the theme-bound stroke, so on exit the theme colours
         // are bound again instead of left at the hover colour.
         pointer.PointerEntered += (_, _) => card.Stroke = Color.FromArgb("#2563EB");
         pointer.PointerExited += (_, _) =>
-            card.SetAppThemeColor(Microsoft.Maui.Controls.Border.StrokeProperty, Color.FromArgb("#E2E7EF"), Color.FromArgb("#2A3548"));
+            card.SetAppThemeColor(Border.StrokeProperty, Color.FromArgb("#E2E7EF"), Color.FromArgb("#2A3548"));
         card.GestureRecognizers.Add(pointer);
 
         return card;

@@ -7,6 +7,7 @@
  * display and map each result to an overlay. A single one-shot timer is restarted by ShowLoading
  * and stopped by HideLoading, so every path that hides the loading bar also cancels the timeout.
  */
+using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Storage;
 
 using MIRALOR.OneStop.App.Services;
@@ -384,7 +385,7 @@ public partial class PortalBrowserView : ContentView
         // Hiding the loading bar also stops the timer, so a later tick cannot replace this error
         // with the timeout message.
         HideLoading();
-        ErrorIcon.Data = (Microsoft.Maui.Controls.Shapes.Geometry)new Microsoft.Maui.Controls.Shapes.PathGeometryConverter().ConvertFromInvariantString(icon)!;
+        ErrorIcon.Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(icon)!;
         ErrorTitle.Text = title;
         ErrorMessage.Text = message;
         RetryButton.IsVisible = allowRetry;
@@ -409,9 +410,9 @@ public partial class PortalBrowserView : ContentView
 
         // Any scheme other than https, including http, gets the warning icon, warning colours and
         // the not-encrypted chip.
-        SecurityIcon.Data = (Microsoft.Maui.Controls.Shapes.Geometry)new Microsoft.Maui.Controls.Shapes.PathGeometryConverter().ConvertFromInvariantString(secure ? LockIcon : WarningIcon)!;
+        SecurityIcon.Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(secure ? LockIcon : WarningIcon)!;
         // The first colour applies to the light theme and the second to the dark theme.
-        SecurityIcon.SetAppThemeColor(Microsoft.Maui.Controls.Shapes.Shape.FillProperty,
+        SecurityIcon.SetAppThemeColor(Shape.FillProperty,
             secure ? Color.FromArgb("#15803D") : Color.FromArgb("#B45309"),
             secure ? Color.FromArgb("#4ADE80") : Color.FromArgb("#FBBF24"));
 
